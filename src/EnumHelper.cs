@@ -1,4 +1,7 @@
 using System;
+using System.ComponentModel;
+using System.Reflection;
+using System.Runtime.Serialization;
 
 namespace RaldaNo.HereMap.DataProvider
 {
@@ -8,6 +11,24 @@ namespace RaldaNo.HereMap.DataProvider
     /// </summary>
     public static class EnumHelper
     {
+        public static string GetDescription(this Enum enumVal)
+        {
+            return enumVal.GetType().GetField(enumVal.ToString())?.GetCustomAttribute<DescriptionAttribute>(false)?.Description ?? "";
+        }
+
+        public static string GetShortName(this Enum enumVal)
+        {
+            return enumVal.GetType().GetField(enumVal.ToString())?.GetCustomAttribute<ShortNameAttribute>(false)?.Value ?? "";
+        }
+
+        /// <summary>
+        /// The EnumMember value, which is the text the services take, for example "truck".
+        /// </summary>
+        public static string GetMemberValue(this Enum enumVal)
+        {
+            return enumVal.GetType().GetField(enumVal.ToString())?.GetCustomAttribute<EnumMemberAttribute>(false)?.Value ?? "";
+        }
+
         public static string GetGeoBoundingBox(this Enum enumVal)
         {
             // A value that matches no declared member leaves this array empty, so indexing element
@@ -37,6 +58,17 @@ namespace RaldaNo.HereMap.DataProvider
             return ((CountryAttribute)attributes[0]).Value;
         }
     }    
+
+    [AttributeUsage(AttributeTargets.Field, AllowMultiple = false)]
+    public class ShortNameAttribute : Attribute
+    {
+        public ShortNameAttribute(string value)
+        {
+            Value = value;
+        }
+
+        public string Value { get; private set; }
+    }
 
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = false)]
     public class GeoBoundingBoxAttribute : Attribute

@@ -25,6 +25,11 @@ namespace RaldaNo.HereMap.DataProvider
   public class ImageProvider : BaseProvider
   {
     /// <summary>
+    ///   Id
+    /// </summary>
+    public override Guid Id { get; } = new Guid("5D0B7A53-3C2E-4F8B-9A61-2E4C8D1F7B90");
+
+    /// <summary>
     ///   Name of the Api Client as handled by WebApiDataProviderClient
     /// </summary>
     public override string Name { get; } = "HereMapImageProvider";
@@ -142,6 +147,10 @@ namespace RaldaNo.HereMap.DataProvider
 
       if (response?.Headers != null)
         foreach (var item in response.Headers)
+          headers[item.Key] = item.Value.FirstOrDefault();
+
+      if (response?.Content?.Headers != null)
+        foreach (var item in response.Content.Headers)
           headers[item.Key] = item.Value.FirstOrDefault();
 
       return headers;

@@ -244,7 +244,7 @@ namespace RaldaNo.HereMap.DataProvider.GeoCoder
                     Response = response,
                     StatusCode = (response.items == null || response.items.Count == 0)
                         ? MapStatusCode.NoDataFound
-                        : MapStatusCode.Ok
+                        : MapStatusCode.OK
                 };
                 return gResponse;
             }

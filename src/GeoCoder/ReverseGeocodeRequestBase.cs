@@ -104,7 +104,7 @@ namespace RaldaNo.HereMap.DataProvider.GeoCoder
                 gResponse.StatusCode =
                     gResponse.Response?.items == null || gResponse.Response.items.Count == 0
                         ? MapStatusCode.NoDataFound
-                        : MapStatusCode.Ok;
+                        : MapStatusCode.OK;
                 return gResponse;
             }
             catch (Exception ex)

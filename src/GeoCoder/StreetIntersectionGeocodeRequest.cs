@@ -55,7 +55,7 @@ namespace RaldaNo.HereMap.DataProvider.GeoCoder
             {
                 // Postcode is not URL encoded, and its text is treated as a format string, so
                 // braces in it make AppendFormat throw.
-                sb.AppendFormat($";postalcode={PostCode.Trim()}");
+                sb.AppendFormat($";postalCode={PostCode.Trim()}");
             }
             var city = "";
             if (!string.IsNullOrWhiteSpace(State))

@@ -56,11 +56,11 @@ namespace RaldaNo.HereMap.DataProvider.MatrixCalculation
 
         public string GetData()
         {
-            // The start points are sent under start0 and the destinations under destinations; the
+            // The start points are sent under origins and the destinations under destinations; the
             // traffic mode goes in summaryAttributes as departure.
             return JsonConvert.SerializeObject(new
             {
-                start0 = StartPoints.Select(sp => new { lat = sp.Latitude, lng = sp.Longitude }),
+                origins = StartPoints.Select(sp => new { lat = sp.Latitude, lng = sp.Longitude }),
                 destinations = Destinations.Select(dp => new { lat = dp.Latitude, lng = dp.Longitude }),
                 regionDefinition = new { type = "world" },
                 matrixAttributes = new List<string>() { "travelTimes", "distances" },
