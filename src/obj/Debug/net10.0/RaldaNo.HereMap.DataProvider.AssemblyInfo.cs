@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("RaldaNo.HereMap.DataProvider")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+c81a92274ac0abf4cc0c71bf2c30a5c5899da4dc")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+78a9a851d9a619084b74d8a55c9edbc293e54faf")]
 [assembly: System.Reflection.AssemblyProductAttribute("RaldaNo.HereMap.DataProvider")]
 [assembly: System.Reflection.AssemblyTitleAttribute("RaldaNo.HereMap.DataProvider")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
