@@ -20,36 +20,30 @@ namespace HereStandIn
 
         public static Reply Image(string path, List<KeyValuePair<string, string>> query)
         {
-            (double lat, double lng) topRight, bottomLeft;
-            string size;
             var center = Center.Match(path);
-            var overlay = Overlay.Match(path);
+            var match = center.Success ? center : Overlay.Match(path);
+            if (!match.Success) throw new BadRequestException($"'{path}' asks for neither a center nor an overlay image.");
+
+            var (width, height) = Size(match.Groups["size"].Value);
+            var format = match.Groups["format"].Value;
+            if (format != "png" && format != "png8") throw new BadRequestException($"Image format '{format}' is not served; ask for png or png8.");
+
+            (double lat, double lng) topRight, bottomLeft;
             if (center.Success)
             {
                 var point = Routing.ParsePoint($"{center.Groups["lat"].Value},{center.Groups["lng"].Value}", "center");
                 if (!int.TryParse(center.Groups["zoom"].Value, out var zoom) || zoom < 0 || zoom > 20)
                     throw new BadRequestException($"zoom '{center.Groups["zoom"].Value}' must be a whole number from 0 to 20.");
-                size = center.Groups["size"].Value;
-                var (width, height) = Size(size);
                 (topRight, bottomLeft) = MercatorViewport(point, zoom, width, height);
             }
-            else if (overlay.Success)
+            else
             {
-                size = overlay.Groups["size"].Value;
                 var points = OverlayPoints(query.Get("overlay"));
                 topRight = (points.Max(p => p.lat), points.Max(p => p.lng));
                 bottomLeft = (points.Min(p => p.lat), points.Min(p => p.lng));
             }
-            else
-            {
-                throw new BadRequestException($"'{path}' asks for neither a center nor an overlay image.");
-            }
 
-            var format = (center.Success ? center : overlay).Groups["format"].Value;
-            if (format != "png" && format != "png8") throw new BadRequestException($"Image format '{format}' is not served; ask for png or png8.");
-
-            var (w, h) = Size(size);
-            var reply = new Reply {ContentType = "image/png", Body = BlankPng(w, h)};
+            var reply = new Reply {ContentType = "image/png", Body = BlankPng(width, height)};
             reply.Headers["Viewport-Top-Right"] = Corner(topRight);
             reply.Headers["Viewport-Bottom-Left"] = Corner(bottomLeft);
             return reply;
