@@ -44,7 +44,8 @@ namespace RaldaNo.HereMap.DataProvider
         }
 
         /// <summary>
-        /// Marks a response as failed, with an exception that carries the reply's "status. message".
+        /// Marks a response as failed, with an exception that carries the error body's message as the
+        /// handlers wrote it, or "status. reason" when the reply has no error body.
         /// </summary>
         protected async Task PopulateResponseAsync(IHereMapResponse response, HttpResponseMessage reply, CancellationToken token)
         {
@@ -60,7 +61,7 @@ namespace RaldaNo.HereMap.DataProvider
             }
 
             var message = data != null && !data.IsEmpty
-                              ? $"{data.Status}. {data.Message}"
+                              ? data.Message
                               : $"{(int)reply.StatusCode}. {reply.ReasonPhrase ?? reply.StatusCode.ToString()}";
             response.StatusCode = MapStatusCode.Error;
             response.InnerException = new WebException(message);

@@ -324,7 +324,7 @@ namespace RaldaNo.HereMap.DataProvider.Tests
             {
                 var error = Assert.ThrowsAny<Exception>(() => GeocodeProvider.GetInstance("refused-key").Resolve(new StringGeocodeRequest("Glenelg")));
 
-                Assert.Equal("401. 401. Unauthorized. Please enter valid credentials", error.Message);
+                Assert.Equal("401. Unauthorized. Please enter valid credentials", error.Message);
             }
             finally
             {
