@@ -1,6 +1,7 @@
 #region
 
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -113,7 +114,7 @@ namespace RaldaNo.HereMap.DataProvider
     #region Non static Instance handling
 
     private static readonly object m_InstanceLocker = new object();
-    private static readonly Dictionary<string, GeocodeProvider> m_Instances = new Dictionary<string, GeocodeProvider>();
+    private static readonly ConcurrentDictionary<string, GeocodeProvider> m_Instances = new ConcurrentDictionary<string, GeocodeProvider>();
 
     #endregion
 
@@ -133,14 +134,14 @@ namespace RaldaNo.HereMap.DataProvider
     public static GeocodeProvider GetInstance(string name = UseDefault, int maxConcurrentRequests = 50)
     {
       // First, try without locking for speed
-      if (m_Instances.ContainsKey(name)) return m_Instances[name];
+      if (m_Instances.TryGetValue(name, out var found)) return found;
 
       // The second check inside the lock keeps two threads that both missed the unlocked check
       // from creating and storing separate instances for the same name.
       lock (m_InstanceLocker)
       {
         // Retest, with locking
-        if (m_Instances.ContainsKey(name)) return m_Instances[name];
+        if (m_Instances.TryGetValue(name, out found)) return found;
 
         // maxConcurrentRequests matters only for the call that creates the instance; later calls
         // with the same name get the existing one with its original limit.
@@ -156,10 +157,10 @@ namespace RaldaNo.HereMap.DataProvider
     /// <param name="name">Unique name to access the data instance</param>
     public static void KillInstance(string name)
     {
-      // Null or blank names are ignored; the m_InstanceLocker lock is not taken here.
+      // Null or blank names are ignored; the concurrent dictionary needs no m_InstanceLocker lock here.
       if (string.IsNullOrWhiteSpace(name)) return;
 
-      if (m_Instances.ContainsKey(name)) m_Instances.Remove(name);
+      if (m_Instances.ContainsKey(name)) m_Instances.TryRemove(name, out _);
     }
 
     #endregion
@@ -252,16 +253,16 @@ namespace RaldaNo.HereMap.DataProvider
       IGeocodeResponse geocodeResponse = null;
       try
       {
-        // The callback receives either a response or an exception, never both; an exception thrown
-        // by the callback on success reaches the catch and the callback is invoked a second time
-        // with that exception.
+        // The callback receives either a response or an exception, never both, and is invoked
+        // once; an exception thrown by the callback itself goes to the caller.
         geocodeResponse = Resolve(request, token);
-        processResult?.Invoke(geocodeResponse, null);
       }
       catch (Exception anyExc)
       {
         processResult?.Invoke(null, anyExc);
+        return;
       }
+      processResult?.Invoke(geocodeResponse, null);
     }
 
     /// <summary>

@@ -1,6 +1,7 @@
 #region
 
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -81,7 +82,7 @@ namespace RaldaNo.HereMap.DataProvider
     #region Non static Instance handling
 
     private static readonly object m_InstanceLocker = new object();
-    private static readonly Dictionary<string, ImageProvider> m_Instances = new Dictionary<string, ImageProvider>();
+    private static readonly ConcurrentDictionary<string, ImageProvider> m_Instances = new ConcurrentDictionary<string, ImageProvider>();
 
     #endregion
 
@@ -101,12 +102,12 @@ namespace RaldaNo.HereMap.DataProvider
     public static ImageProvider GetInstance(string name = UseDefault, int maxConcurrentRequests = 50)
     {
       // First, try without locking for speed
-      if (m_Instances.ContainsKey(name)) return m_Instances[name];
+      if (m_Instances.TryGetValue(name, out var found)) return found;
 
       lock (m_InstanceLocker)
       {
         // Retest, with locking
-        if (m_Instances.ContainsKey(name)) return m_Instances[name];
+        if (m_Instances.TryGetValue(name, out found)) return found;
 
         var ret = new ImageProvider(name, maxConcurrentRequests);
         m_Instances[name] = ret;
@@ -129,7 +130,7 @@ namespace RaldaNo.HereMap.DataProvider
 
       if (string.IsNullOrWhiteSpace(name)) return;
 
-      if (m_Instances.ContainsKey(name)) m_Instances.Remove(name);
+      if (m_Instances.ContainsKey(name)) m_Instances.TryRemove(name, out _);
     }
 
     #endregion

@@ -9,6 +9,7 @@ using RaldaNo.WebApiDataProviderClient;
 using RaldaNo.WebApiDataProviderClient.Pipelines;
 
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO.Compression;
 using System.Linq;
@@ -26,7 +27,7 @@ namespace RaldaNo.HereMap.DataProvider
     {
         #region Static and Singleton
 
-        private static readonly Dictionary<string, MatrixProvider> m_Instances = new Dictionary<string, MatrixProvider>();
+        private static readonly ConcurrentDictionary<string, MatrixProvider> m_Instances = new ConcurrentDictionary<string, MatrixProvider>();
 
         public static JsonSerializerSettings MatrixJsonSerializerSettings { get; } = new JsonSerializerSettings
         {
@@ -100,11 +101,11 @@ namespace RaldaNo.HereMap.DataProvider
         {
             // This first lookup runs without the lock; only creation is locked, and the second
             // check stops two callers from making the same name twice.
-            if (m_Instances.ContainsKey(name)) return m_Instances[name];
+            if (m_Instances.TryGetValue(name, out var found)) return found;
 
             lock (m_InstanceLocker)
             {
-                if (m_Instances.ContainsKey(name)) return m_Instances[name];
+                if (m_Instances.TryGetValue(name, out found)) return found;
                 return m_Instances[name] = new MatrixProvider(name, maxConcurrentRequests);
             }
         }
@@ -272,16 +273,19 @@ namespace RaldaNo.HereMap.DataProvider
 
         public void CalculateMatrix(MatrixCalculation.IMatrixRequest request, Action<MatrixCalculation.HereMatrixCalculationResponse, Exception> processResult, CancellationToken token = default)
         {
+            MatrixCalculation.HereMatrixCalculationResponse result;
             try
             {
-                processResult(CalculateMatrix(request, token), null);
+                result = CalculateMatrix(request, token);
             }
             catch (Exception ex)
             {
                 // Exceptions from the blocking call are passed to the callback instead of
                 // propagating.
                 processResult(null, ex);
+                return;
             }
+            processResult(result, null);
         }
 
         public void CalculateMatrixNonBlocking(MatrixCalculation.IMatrixRequest request, Action<MatrixCalculation.HereMatrixCalculationResponse, Exception> processResult, CancellationToken token = default)

@@ -8,6 +8,7 @@ using RaldaNo.WebApiDataProviderClient;
 using RaldaNo.WebApiDataProviderClient.Pipelines;
 
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO.Compression;
 using System.Linq;
@@ -83,7 +84,7 @@ namespace RaldaNo.HereMap.DataProvider
             }
         }
 
-        private static readonly Dictionary<string, ReverseGeocodeProvider> m_Instances = new Dictionary<string, ReverseGeocodeProvider>();
+        private static readonly ConcurrentDictionary<string, ReverseGeocodeProvider> m_Instances = new ConcurrentDictionary<string, ReverseGeocodeProvider>();
 
         public ReverseGeocodeProvider(string name, int? maxConcurrentRequests = null)
         {
@@ -105,11 +106,11 @@ namespace RaldaNo.HereMap.DataProvider
         {
             // This first lookup runs without the lock; only creation is locked, and the second
             // check stops duplicate instances.
-            if (m_Instances.ContainsKey(name)) return m_Instances[name];
+            if (m_Instances.TryGetValue(name, out var found)) return found;
 
             lock (m_InstanceLocker)
             {
-                if (m_Instances.ContainsKey(name)) return m_Instances[name];
+                if (m_Instances.TryGetValue(name, out found)) return found;
                 return m_Instances[name] = new ReverseGeocodeProvider(name, maxConcurrentRequests);
             }
         }
@@ -120,8 +121,8 @@ namespace RaldaNo.HereMap.DataProvider
             // instance with the same name reuses that client.
             if (!string.IsNullOrWhiteSpace(name) && m_Instances.ContainsKey(name))
             {
-                // This removal is not done under the instance lock.
-                m_Instances.Remove(name);
+                // The concurrent dictionary allows this removal without the instance lock.
+                m_Instances.TryRemove(name, out _);
             }
         }
 
@@ -204,14 +205,17 @@ namespace RaldaNo.HereMap.DataProvider
 
         public void Resolve(IReverseGeocodeRequest request, Action<IReverseGeocodeResponse, Exception> processResult, CancellationToken token = default)
         {
+            IReverseGeocodeResponse result;
             try
             {
-                processResult(Resolve(request, token), null);
+                result = Resolve(request, token);
             }
             catch (Exception ex)
             {
                 processResult(null, ex);
+                return;
             }
+            processResult(result, null);
         }
 
         public void ResolveNonBlocking(IReverseGeocodeRequest request, Action<IReverseGeocodeResponse, Exception> processResult, CancellationToken token = default)

@@ -8,6 +8,7 @@ using RaldaNo.TDMapCore;
 using RaldaNo.WebApiDataProviderClient;
 using RaldaNo.WebApiDataProviderClient.Pipelines;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -41,7 +42,7 @@ namespace RaldaNo.HereMap.DataProvider
         /// </summary>
         static RouteProvider()
         {
-            m_Instances = new Dictionary<string, RouteProvider>();
+            m_Instances = new ConcurrentDictionary<string, RouteProvider>();
             m_SerializerSettings = new JsonSerializerSettings { ContractResolver = new CamelCasePropertyNamesContractResolver() };
             m_SerializerSettings.Converters.Add(new Newtonsoft.Json.Converters.StringEnumConverter(typeof(CamelCaseNamingStrategy)));
         }
@@ -57,7 +58,7 @@ namespace RaldaNo.HereMap.DataProvider
                 this.MaxConcurrentRequests = maxConcurrentRequests.Value;
         }
 
-        static readonly Dictionary<string, RouteProvider> m_Instances;
+        static readonly ConcurrentDictionary<string, RouteProvider> m_Instances;
 
         /// <summary>
         /// Handlers are yielded in the order the pipeline is built, so logging runs before error
@@ -97,10 +98,10 @@ namespace RaldaNo.HereMap.DataProvider
         {
             // The unlocked lookup avoids taking the lock on the common path; the second check
             // inside the lock keeps two threads from creating the same name twice.
-            if (m_Instances.ContainsKey(name)) return m_Instances[name];
+            if (m_Instances.TryGetValue(name, out var found)) return found;
             lock (m_InstanceLocker)
             {
-                if (m_Instances.ContainsKey(name)) return m_Instances[name];
+                if (m_Instances.TryGetValue(name, out found)) return found;
                 return m_Instances[name] = new RouteProvider(name, maxConcurrentRequests);
             }
         }

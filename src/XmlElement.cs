@@ -58,7 +58,7 @@ namespace RaldaNo.HereMap.DataProvider
         public string AsString(int indent = 0)
         {
             if (!string.IsNullOrEmpty(Value))
-                return new string(' ', indent) + Name + ":" + Value + System.Environment.NewLine + GlobalTools.Join(System.Environment.NewLine, SubElements.Select(s => s.AsString(indent + 2))) + ")";
+                return new string(' ', indent) + Name + ":" + Value + System.Environment.NewLine + GlobalTools.Join(System.Environment.NewLine, SubElements.Select(s => s.AsString(indent + 2)));
             return new string(' ', indent) + Name + " (" + string.Join("; ", Attributes.Select(kv => kv.Key + ":" + kv.Value)) + "):" + System.Environment.NewLine + GlobalTools.Join(System.Environment.NewLine, SubElements.Select(s => s.AsString(indent + 2)));
         }
     }

@@ -39,7 +39,7 @@ namespace RaldaNo.HereMap.DataProvider.Tests
             Assert.Equal("deep", root.ReadValue("Leaf"));
             Assert.Null(root.ReadValue("none"));
             var nl = System.Environment.NewLine;
-            Assert.Equal($"Root (Id:7):{nl}  Child ():{nl}    Leaf:deep{nl}){nl}  Other:near{nl})", root.AsString());
+            Assert.Equal($"Root (Id:7):{nl}  Child ():{nl}    Leaf:deep{nl}{nl}  Other:near{nl}", root.AsString());
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -314,6 +315,27 @@ namespace RaldaNo.HereMap.DataProvider.Tests
             Assert.Equal(2, request.RouteLines.Count);
             Assert.Equal(Sydney.Longitude, image.Viewport.TopRight.Longitude, 4);
             Assert.Equal(Canberra.Latitude, image.Viewport.BottomLeft.Latitude, 4);
+        }
+
+        [Fact]
+        public async Task Jobs_send_and_read_dotted_decimals_under_a_comma_decimal_culture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("Hay Street", ReverseGeocodeProvider.Instance.ResolveAddress(new ReverseGeocodeRequest(new MapLocation(-31.9540, 115.8580), 1)).Single().Street);
+                Assert.Equal(MapStatusCode.OK, RouteProvider.Instance.GetRoute(new SimpleRouteRequest(new[] {Sydney, Parramatta, Canberra})).StatusCode);
+                var center = (HereImageResponse)await ImageProvider.Instance.ImageGetAsync(new CenterImageRequest {Location = Sydney, Width = 400, Height = 300});
+                Assert.InRange(Sydney.Latitude, center.Viewport.BottomLeft.Latitude, center.Viewport.TopRight.Latitude);
+                var route = new RouteImageRequest {Width = 600, Height = 400};
+                route.WayPoints.AddRange(new IWayPoint[] {Sydney, Parramatta, Canberra});
+                Assert.Equal(Canberra.Latitude, ((HereImageResponse)await ImageProvider.Instance.ImageGetAsync(route)).Viewport.BottomLeft.Latitude, 4);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

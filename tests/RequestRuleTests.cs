@@ -33,6 +33,8 @@ namespace RaldaNo.HereMap.DataProvider.Tests
                 Assert.Equal("AUS,AUS,NZL,XYZ", GeocodeRequestBase.FilterByCountry);
                 Assert.Equal("v1/geocode?q=x&in=countryCode:AUS,AUS,NZL,XYZ", new StringGeocodeRequest("x").GetUrl());
                 Assert.Equal("v1/geocode?qq=country=NZL&in=countryCode:NZL", new AddressGeocodeRequest(new MapAddress {Country = "nzl"}).GetUrl());
+                GeocodeRequestBase.FilterByCountry = "New Zealand, India";
+                Assert.Equal("NZL,IND", GeocodeRequestBase.FilterByCountry);
             }
             finally
             {
@@ -55,6 +57,7 @@ namespace RaldaNo.HereMap.DataProvider.Tests
                          new AddressGeocodeRequest(address).GetUrl());
             Assert.Equal("v1/geocode?qq=country=ATLANTIS;state=NSW", new AddressGeocodeRequest(new MapAddress {Country = "atlantis", State = "nsw"}).GetUrl());
             Assert.Equal("v1/geocode?q=Chapel+St", new AddressGeocodeRequest(new MapAddress {AddressLine = "Chapel St"}).GetUrl());
+            Assert.Equal("v1/geocode?qq=city=Wagga+Wagga", new AddressGeocodeRequest(new MapAddress {City = "Wagga Wagga"}).GetUrl());
         }
 
         [Fact]

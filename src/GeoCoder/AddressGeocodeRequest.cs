@@ -79,8 +79,7 @@ namespace RaldaNo.HereMap.DataProvider.GeoCoder
                 }
                 if (!string.IsNullOrWhiteSpace(SearchAddress.City))
                 {
-                    // City is appended without URL encoding, unlike the other fields.
-                    sb.Append($";city={SearchAddress.City.Trim()}");
+                    sb.Append($";city={HttpUtility.UrlEncode(SearchAddress.City.Trim())}");
                 }
                 if (!string.IsNullOrWhiteSpace(SearchAddress.Postcode))
                 {

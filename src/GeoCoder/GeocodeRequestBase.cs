@@ -163,15 +163,16 @@ namespace RaldaNo.HereMap.DataProvider.GeoCoder
                 return null;
             }
             var list = new List<string>();
-            // Splits on commas, spaces, '~', ';' and '#', so a multi-word full name such as "NEW
-            // ZEALAND" is broken into parts and does not match a full-name key.
-            foreach (var v in value.ToUpper().Split(new[] { ',', ' ', '~', ';', '#' }, StringSplitOptions.RemoveEmptyEntries))
+            // Splits on commas, '~', ';' and '#', then on spaces unless the part is a full name,
+            // so a multi-word full name such as "NEW ZEALAND" stays whole.
+            foreach (var part in value.ToUpper().Split(new[] { ',', '~', ';', '#' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            foreach (var v in m_CountryByFullName.ContainsKey(part) ? new[] { part } : part.Split(' ', StringSplitOptions.RemoveEmptyEntries))
             {
                 CountriesEnum? country = m_CountryByName.ContainsKey(v) ? m_CountryByName[v] :
                     m_CountryByShortName.ContainsKey(v) ? m_CountryByShortName[v] :
                         m_CountryByFullName.ContainsKey(v) ? m_CountryByFullName[v] : (CountriesEnum?)null;
                 // Unknown tokens are kept as given, upper-cased; known ones become enum names,
-                // e.g. "aus australia" gives "AUS,AUSTRALIA".
+                // e.g. "aus australia" gives "AUS,AUS".
                 list.Add(!country.HasValue ? v : country.ToString());
             }
             // Only separators, e.g. " , ", yields no entries and clears the filter.

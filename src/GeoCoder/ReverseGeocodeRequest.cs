@@ -1,5 +1,6 @@
 #region
 
+using System;
 using System.Text;
 using System.Web;
 using RaldaNo.TDMapCore;
@@ -27,7 +28,7 @@ namespace RaldaNo.HereMap.DataProvider.GeoCoder
         {
             var sb = new StringBuilder();
             // Latitude comes first; the comma is URL-encoded along with the pair.
-            sb.Append($"&at={HttpUtility.UrlEncode($"{Location.Latitude},{Location.Longitude}")}");
+            sb.Append($"&at={HttpUtility.UrlEncode(FormattableString.Invariant($"{Location.Latitude},{Location.Longitude}"))}");
             AddBaseParameters(sb);
             return HereMapSettings.Instance.ReverseGeocodeUri.BuildUrl(sb);
         }

@@ -53,9 +53,7 @@ namespace RaldaNo.HereMap.DataProvider.GeoCoder
             }
             if (!string.IsNullOrWhiteSpace(PostCode))
             {
-                // Postcode is not URL encoded, and its text is treated as a format string, so
-                // braces in it make AppendFormat throw.
-                sb.AppendFormat($";postalCode={PostCode.Trim()}");
+                sb.Append($";postalCode={HttpUtility.UrlEncode(PostCode.Trim())}");
             }
             var city = "";
             if (!string.IsNullOrWhiteSpace(State))

@@ -1,5 +1,6 @@
 using RaldaNo.TDMapCore;
 using System.Data;
+using System.Globalization;
 using System.Text;
 
 namespace RaldaNo.HereMap.DataProvider.Images
@@ -16,7 +17,7 @@ namespace RaldaNo.HereMap.DataProvider.Images
             string url = HereMapSettings.Instance.BaseSettings.CenterImageUrl;
             // The format string takes longitude before latitude, then zoom (12 when unset), width,
             // height and format (Png8 when unset).
-            url = string.Format(url, Location.Longitude, Location.Latitude, Zoom ?? 12, Width, Height,
+            url = string.Format(CultureInfo.InvariantCulture, url, Location.Longitude, Location.Latitude, Zoom ?? 12, Width, Height,
                 ImageFormat?.GetDescription() ?? ImageFormatEnum.Png8.GetDescription());
 
             // Base parameters are appended after the formatted path, so style always follows the

@@ -2,6 +2,7 @@ using RaldaNo.GMap.Net;
 using RaldaNo.HereMap.DataProvider.GeoCoder;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 
 namespace RaldaNo.HereMap.DataProvider.Images
@@ -88,12 +89,12 @@ namespace RaldaNo.HereMap.DataProvider.Images
             var part1 = parts[0].Trim();
             var part2 = parts[1].Trim();
 
-            // double.Parse uses the current culture and throws on malformed numbers rather than
+            // double.Parse reads dotted decimals and throws on malformed numbers rather than
             // returning null.
-            var latitude = part1.StartsWith("Lat: ") ? (double?)double.Parse(part1.Substring(5).Trim()) :
-                part2.StartsWith("Lat: ") ? (double?)double.Parse(part2.Substring(5).Trim()) : null;
-            var longitude = part2.StartsWith("Lon: ") ? (double?)double.Parse(part2.Substring(5).Trim()) :
-                part1.StartsWith("Lon: ") ? (double?)double.Parse(part1.Substring(5).Trim()) : null;
+            var latitude = part1.StartsWith("Lat: ") ? (double?)double.Parse(part1.Substring(5).Trim(), CultureInfo.InvariantCulture) :
+                part2.StartsWith("Lat: ") ? (double?)double.Parse(part2.Substring(5).Trim(), CultureInfo.InvariantCulture) : null;
+            var longitude = part2.StartsWith("Lon: ") ? (double?)double.Parse(part2.Substring(5).Trim(), CultureInfo.InvariantCulture) :
+                part1.StartsWith("Lon: ") ? (double?)double.Parse(part1.Substring(5).Trim(), CultureInfo.InvariantCulture) : null;
 
             // Null unless both a latitude and a longitude label were found.
             if (latitude == null || longitude == null)

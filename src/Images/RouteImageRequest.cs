@@ -61,7 +61,7 @@ namespace RaldaNo.HereMap.DataProvider.Images
                     if (idx >= coords.Count)
                         idx = coords.Count - 1;
                     var coord2 = coords[idx];
-                    var item = $"{coord1.Latitude},{coord1.Longitude},{coord2.Latitude},{coord2.Longitude};";
+                    var item = FormattableString.Invariant($"{coord1.Latitude},{coord1.Longitude},{coord2.Latitude},{coord2.Longitude};");
                     // Stops adding segments once the query text would pass 7000 characters,
                     // counting the overlay prefix already present.
                     if (parameters.Length + item.Length > 7000)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using RaldaNo.GMap.Net;
 using RaldaNo.HereMap.DataProvider.GeoCoder;
@@ -109,14 +110,13 @@ namespace RaldaNo.HereMap.DataProvider.MatrixCalculation
             var i = 0;
             foreach (var sp in StartPoints)
             {
-                // Numbers are written with the current culture's number format.
-                sb_matrix_coordinates.AppendFormat("&start{0}={1},{2}", i++, sp.Latitude, sp.Longitude);
+                sb_matrix_coordinates.AppendFormat(CultureInfo.InvariantCulture, "&start{0}={1},{2}", i++, sp.Latitude, sp.Longitude);
             }
 
             i = 0;
             foreach (var d in Destinations)
             {
-                sb_matrix_coordinates.AppendFormat("&destination{0}={1},{2}", i++, d.Latitude, d.Longitude);
+                sb_matrix_coordinates.AppendFormat(CultureInfo.InvariantCulture, "&destination{0}={1},{2}", i++, d.Latitude, d.Longitude);
             }
 
             return sb_matrix_coordinates.ToString();

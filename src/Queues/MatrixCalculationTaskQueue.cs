@@ -57,6 +57,7 @@ namespace RaldaNo.HereMap.DataProvider.Queues
             {
                 task.Dispose();
             }
+            m_RequestsQueue.Dispose();
         }
 
         /// <summary>

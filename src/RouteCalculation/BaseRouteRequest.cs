@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using RaldaNo.TDMapCore;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -22,10 +23,10 @@ namespace RaldaNo.HereMap.DataProvider.RouteCalculation
         /// </summary>
         protected void AddWayPoints(StringBuilder sb)
         {
-            sb.AppendFormat("&origin={0},{1}", WayPoints.First().Latitude, WayPoints.First().Longitude);
-            sb.AppendFormat("&destination={0},{1}", WayPoints.Last().Latitude, WayPoints.Last().Longitude);
+            sb.AppendFormat(CultureInfo.InvariantCulture, "&origin={0},{1}", WayPoints.First().Latitude, WayPoints.First().Longitude);
+            sb.AppendFormat(CultureInfo.InvariantCulture, "&destination={0},{1}", WayPoints.Last().Latitude, WayPoints.Last().Longitude);
             foreach (var wp in WayPoints.Where(wp => wp != WayPoints.First() && wp != WayPoints.Last()))
-                sb.AppendFormat("&via={0},{1}", wp.Latitude, wp.Longitude);
+                sb.AppendFormat(CultureInfo.InvariantCulture, "&via={0},{1}", wp.Latitude, wp.Longitude);
         }
 
         protected virtual string         GetWayPoints()
