@@ -181,8 +181,8 @@ namespace RaldaNo.HereMap.DataProvider
       {
         HttpResponseMessage response;
         // Requests that carry a body are posted; all others use GET with only the URL.
-        if (request is IGeocodePostRequest geocodPostRequest)
-          response = await ApiClient.PostAsync(request.GetUrl(), geocodPostRequest.GetData(), token)
+        if (request is IGeocodePostRequest geocodePostRequest)
+          response = await ApiClient.PostAsync(request.GetUrl(), geocodePostRequest.GetData(), token)
             .ConfigureAwait(false);
         else
           response = await ApiClient.GetAsync(request.GetUrl(), token).ConfigureAwait(false);

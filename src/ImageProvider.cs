@@ -174,8 +174,8 @@ namespace RaldaNo.HereMap.DataProvider
           var routeRequest = new SimpleRouteRequest(imageRequest.WayPoints, 1);
           // This call receives neither the token nor ConfigureAwait(false), so cancellation takes
           // effect only at the image request below.
-          var les = await RouteProvider.Instance.GetRouteAsync(routeRequest);
-          foreach (var section in les.Response.FirstRoute().sections)
+          var routeResponse = await RouteProvider.Instance.GetRouteAsync(routeRequest);
+          foreach (var section in routeResponse.Response.FirstRoute().sections)
             imageRequest.RouteLines.Add(section.polyline);
         }
 

@@ -142,50 +142,50 @@ namespace RaldaNo.HereMap.DataProvider
                         StatusCode = MapStatusCode.NotProcessed
                     };
 
-                MatrixCalculation.HereMatrixCalculationResponse router = new MatrixCalculation.HereMatrixCalculationResponse
+                MatrixCalculation.HereMatrixCalculationResponse result = new MatrixCalculation.HereMatrixCalculationResponse
                 {
                     Request = request
                 };
-                router.Request = request;
+                result.Request = request;
 
                 // A body that parses but has no matrix is reported as BadMatrixCalculationResponse
                 // with an empty entry list.
-                router.StatusCode = data.matrix == null
+                result.StatusCode = data.matrix == null
                     ? MapStatusCode.BadMatrixCalculationResponse
                     : MapStatusCode.OK;
-                router.Response = new MatrixCalculation.CalculateMatrixResponseType
+                result.Response = new MatrixCalculation.CalculateMatrixResponseType
                 {
                     MatrixEntry = new List<MatrixCalculation.RouteMatrixEntryType>()
                 };
 
                 if (data.matrix == null)
-                    return router;
+                    return result;
 
                 // The request must be a BaseMatrixRequest so the start and destination counts can
                 // size the loops; each array needs at least starts times destinations items.
                 var req = request as MatrixCalculation.BaseMatrixRequest;
                 var numDestinations = req.Destinations.Count;
 
-                for (var index1 = 0; index1 < req.StartPoints.Count; index1++)
+                for (var startIndex = 0; startIndex < req.StartPoints.Count; startIndex++)
                 {
-                    for (var index2 = 0; index2 < req.Destinations.Count; index2++)
+                    for (var destinationIndex = 0; destinationIndex < req.Destinations.Count; destinationIndex++)
                     {
                         // The flat arrays are laid out row by row, one row per start point: with 3
                         // destinations, start 1 to destination 2 reads index 3*1+2 = 5.
-                        var dist = data.matrix.distances[numDestinations * index1 + index2];
-                        var time = data.matrix.travelTimes[numDestinations * index1 + index2];
+                        var dist = data.matrix.distances[numDestinations * startIndex + destinationIndex];
+                        var time = data.matrix.travelTimes[numDestinations * startIndex + destinationIndex];
                         var err = ErrorCode.Success;
                         if (data.matrix.errorCodes != null)
                         {
                             // Without errorCodes every cell is taken as Success; with them each
                             // code is cast straight to ErrorCode.
-                            err = (ErrorCode)data.matrix.errorCodes[numDestinations * index1 + index2];
+                            err = (ErrorCode)data.matrix.errorCodes[numDestinations * startIndex + destinationIndex];
                         }
 
-                        router.Response.MatrixEntry.Add(new MatrixCalculation.RouteMatrixEntryType
+                        result.Response.MatrixEntry.Add(new MatrixCalculation.RouteMatrixEntryType
                         {
-                            StartIndex = index1,
-                            DestinationIndex = index2,
+                            StartIndex = startIndex,
+                            DestinationIndex = destinationIndex,
                             Summary = new RouteSummary
                             {
                                 ErrorCode = err,
@@ -197,7 +197,7 @@ namespace RaldaNo.HereMap.DataProvider
                     }
 
                 }
-                return router;
+                return result;
             }
             catch (Exception exc)
             {
@@ -309,28 +309,28 @@ namespace RaldaNo.HereMap.DataProvider
                     }
                 };
 
-                for (var index1 = 0; index1 < request.StartPoints.Count; index1++)
+                for (var startIndex = 0; startIndex < request.StartPoints.Count; startIndex++)
                 {
-                    for (var index2 = 0; index2 < request.Destinations.Count; index2++)
+                    for (var destinationIndex = 0; destinationIndex < request.Destinations.Count; destinationIndex++)
                     {
-                        var xt = RaldaNo.TDMapCore.Tools.MapTools.GetDirectDistance(
-                            request.StartPoints[index1],
-                            request.Destinations[index2],
+                        var distance = RaldaNo.TDMapCore.Tools.MapTools.GetDirectDistance(
+                            request.StartPoints[startIndex],
+                            request.Destinations[destinationIndex],
                             RaldaNo.TDMapCore.MapDistanceUnitsEnum.Meters);
 
-                        // Straight-line estimate at a fixed 45 km/h, giving seconds despite the
-                        // name: 15000 m / 1000 / 45 * 3600 = 1200.
-                        var timeMin = xt / 1000.0 / 45.0 * 60.0 * 60.0;
+                        // Straight-line estimate at a fixed 45 km/h, in seconds: 15000 m / 1000 / 45 * 3600
+                        // = 1200.
+                        var travelTime = distance / 1000.0 / 45.0 * 60.0 * 60.0;
 
                         ret.Response.MatrixEntry.Add(new MatrixCalculation.RouteMatrixEntryType
                         {
-                            StartIndex = index1,
-                            DestinationIndex = index2,
+                            StartIndex = startIndex,
+                            DestinationIndex = destinationIndex,
                             Summary = new RouteSummary
                             {
-                                Distance = xt,
-                                TrafficTime = timeMin * 0.8,
-                                TravelTime = timeMin
+                                Distance = distance,
+                                TrafficTime = travelTime * 0.8,
+                                TravelTime = travelTime
                             }
                         });
                     }

@@ -216,9 +216,9 @@ namespace RaldaNo.HereMap.DataProvider.GeoCoder
         /// Empty input and a null parse result map to GeneralError, parse exceptions to
         /// ExceptionError, and an empty or missing items list to NoDataFound.
         /// </summary>
-        public virtual IGeocodeResponse ConvertToGeocodeResponse(IGeocodeRequest request, string routeResponse)
+        public virtual IGeocodeResponse ConvertToGeocodeResponse(IGeocodeRequest request, string responseText)
         {
-            if (string.IsNullOrEmpty(routeResponse))
+            if (string.IsNullOrEmpty(responseText))
             {
                 return new HereGeocodeResponse
                 {
@@ -229,7 +229,7 @@ namespace RaldaNo.HereMap.DataProvider.GeoCoder
 
             try
             {
-                var response = JsonConvert.DeserializeObject<GeocodeResponse>(routeResponse, GeocodeFormatter.SerializerSettings);
+                var response = JsonConvert.DeserializeObject<GeocodeResponse>(responseText, GeocodeFormatter.SerializerSettings);
                 if (response == null)
                 {
                     return new HereGeocodeResponse

@@ -69,9 +69,9 @@ namespace RaldaNo.HereMap.DataProvider.GeoCoder
             }
         }
 
-        public virtual IReverseGeocodeResponse ConvertToReverseGeocodeResponse(IReverseGeocodeRequest request, string routeResponse)
+        public virtual IReverseGeocodeResponse ConvertToReverseGeocodeResponse(IReverseGeocodeRequest request, string responseText)
         {
-            if (string.IsNullOrEmpty(routeResponse))
+            if (string.IsNullOrEmpty(responseText))
             {
                 return new HereReverseGeocodeResponse
                 {
@@ -82,7 +82,7 @@ namespace RaldaNo.HereMap.DataProvider.GeoCoder
 
             try
             {
-                var response = JsonConvert.DeserializeObject<GeocodeResponse>(routeResponse, ReverseGeocodeFormatter.SerializerSettings);
+                var response = JsonConvert.DeserializeObject<GeocodeResponse>(responseText, ReverseGeocodeFormatter.SerializerSettings);
                 if (response == null)
                 {
                     return new HereReverseGeocodeResponse

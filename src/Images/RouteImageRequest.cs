@@ -44,8 +44,8 @@ namespace RaldaNo.HereMap.DataProvider.Images
                 }
 
                 //build path < 7k
-                var itemUsed = 45;
-                var maxPointAmount = 7000 / itemUsed;
+                var segmentLength = 45;
+                var maxPointAmount = 7000 / segmentLength;
                 // Stride over the merged points so about 155 segments fit; e.g. 1000 points gives
                 // ceil(1000/155)+1 = 8.
                 var interval = (int)Math.Ceiling(coords.Count / (double)maxPointAmount)+1;

@@ -105,21 +105,21 @@ namespace RaldaNo.HereMap.DataProvider.MatrixCalculation
                 return "";
             }
 
-            StringBuilder sb_matrix_coordinates = new StringBuilder();
+            StringBuilder sb = new StringBuilder();
 
             var i = 0;
             foreach (var sp in StartPoints)
             {
-                sb_matrix_coordinates.AppendFormat(CultureInfo.InvariantCulture, "&start{0}={1},{2}", i++, sp.Latitude, sp.Longitude);
+                sb.AppendFormat(CultureInfo.InvariantCulture, "&start{0}={1},{2}", i++, sp.Latitude, sp.Longitude);
             }
 
             i = 0;
             foreach (var d in Destinations)
             {
-                sb_matrix_coordinates.AppendFormat(CultureInfo.InvariantCulture, "&destination{0}={1},{2}", i++, d.Latitude, d.Longitude);
+                sb.AppendFormat(CultureInfo.InvariantCulture, "&destination{0}={1},{2}", i++, d.Latitude, d.Longitude);
             }
 
-            return sb_matrix_coordinates.ToString();
+            return sb.ToString();
         }
 
         public object GetObjectData() => new object();

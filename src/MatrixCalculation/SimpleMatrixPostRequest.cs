@@ -46,12 +46,12 @@ namespace RaldaNo.HereMap.DataProvider.MatrixCalculation
 
         public override string GetUrl()
         {
-            var sb_matrix_coordinates = new StringBuilder();
+            var sb = new StringBuilder();
 
-            AddBaseParameters(sb_matrix_coordinates);
+            AddBaseParameters(sb);
 
             // Points are not part of the URL; GetData carries them.
-            return HereMapSettings.Instance.MatrixUri.BuildUrl(sb_matrix_coordinates);
+            return HereMapSettings.Instance.MatrixUri.BuildUrl(sb);
         }
 
         public string GetData()

@@ -61,10 +61,10 @@ namespace RaldaNo.HereMap.DataProvider.Pipelines
                     {
                         // When the body parses as the service's error shape, its title, cause and
                         // action replace the reason phrase.
-                        var ex = await response.Content.ReadAsAsync<HereMapExceptionData>(BaseProvider.HereMapExceptionFormatters, cancellationToken).ConfigureAwait(false);
-                        if (ex != null)
+                        var errorData = await response.Content.ReadAsAsync<HereMapExceptionData>(BaseProvider.HereMapExceptionFormatters, cancellationToken).ConfigureAwait(false);
+                        if (errorData != null)
                         {
-                            serverError = ex.Title + ":" + ex.Cause + ":" + ex.Action;
+                            serverError = errorData.Title + ":" + errorData.Cause + ":" + errorData.Action;
                         }
                     }
                     catch { }

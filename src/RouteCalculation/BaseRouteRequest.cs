@@ -56,14 +56,14 @@ namespace RaldaNo.HereMap.DataProvider.RouteCalculation
 
         public override string GetUrl()
         {
-            var str = new StringBuilder();
-            AddWayPoints(str);
+            var sb = new StringBuilder();
+            AddWayPoints(sb);
             // Only summaries are requested here, which is enough for distance figures.
-            str.Append("&return=summary,travelSummary");
-            str.Append("&transportMode="+m_DefaultRouteParameters.TransportMode.GetMemberValue());
-            str.Append("&routingMode="+m_DefaultRouteParameters.RoutingMode.GetMemberValue());
-            str.Append("&traffic[mode]="+m_DefaultRouteParameters.TrafficMode.GetMemberValue());
-            return HereMapSettings.Instance.RouteUri.BuildUrl(str);
+            sb.Append("&return=summary,travelSummary");
+            sb.Append("&transportMode="+m_DefaultRouteParameters.TransportMode.GetMemberValue());
+            sb.Append("&routingMode="+m_DefaultRouteParameters.RoutingMode.GetMemberValue());
+            sb.Append("&traffic[mode]="+m_DefaultRouteParameters.TrafficMode.GetMemberValue());
+            return HereMapSettings.Instance.RouteUri.BuildUrl(sb);
         }
     }
 
@@ -83,15 +83,15 @@ namespace RaldaNo.HereMap.DataProvider.RouteCalculation
 
         public override string GetUrl()
         {
-            var str = new StringBuilder();
-            AddWayPoints(str);
-            str.Append("&return=polyline,summary,travelSummary,actions");
-            str.Append("&transportMode="+m_DefaultRouteParameters.TransportMode.GetMemberValue());
-            str.Append("&routingMode="+m_DefaultRouteParameters.RoutingMode.GetMemberValue());
-            str.Append("&traffic[mode]="+m_DefaultRouteParameters.TrafficMode.GetMemberValue());
+            var sb = new StringBuilder();
+            AddWayPoints(sb);
+            sb.Append("&return=polyline,summary,travelSummary,actions");
+            sb.Append("&transportMode="+m_DefaultRouteParameters.TransportMode.GetMemberValue());
+            sb.Append("&routingMode="+m_DefaultRouteParameters.RoutingMode.GetMemberValue());
+            sb.Append("&traffic[mode]="+m_DefaultRouteParameters.TrafficMode.GetMemberValue());
             // The alternatives parameter is sent only when more than one route is asked for.
-            if (Alternatives > 1) str.AppendFormat("&alternatives={0}", Alternatives);
-            return HereMapSettings.Instance.RouteUri.BuildUrl(str);
+            if (Alternatives > 1) sb.AppendFormat("&alternatives={0}", Alternatives);
+            return HereMapSettings.Instance.RouteUri.BuildUrl(sb);
         }
     }
 
@@ -114,14 +114,14 @@ namespace RaldaNo.HereMap.DataProvider.RouteCalculation
 
         public override string GetUrl()
         {
-            var str = new StringBuilder();
-            AddWayPoints(str);
-            str.Append("&return=polyline,summary,travelSummary,actions");
-            str.Append("&transportMode="+m_DefaultRouteParameters.TransportMode.GetMemberValue());
-            str.Append("&routingMode="+m_DefaultRouteParameters.RoutingMode.GetMemberValue());
-            str.Append("&traffic[mode]="+m_DefaultRouteParameters.TrafficMode.GetMemberValue());
-            if (Alternatives > 1) str.AppendFormat("&alternatives={0}", Alternatives);
-            return HereMapSettings.Instance.RouteUri.BuildUrl(str);
+            var sb = new StringBuilder();
+            AddWayPoints(sb);
+            sb.Append("&return=polyline,summary,travelSummary,actions");
+            sb.Append("&transportMode="+m_DefaultRouteParameters.TransportMode.GetMemberValue());
+            sb.Append("&routingMode="+m_DefaultRouteParameters.RoutingMode.GetMemberValue());
+            sb.Append("&traffic[mode]="+m_DefaultRouteParameters.TrafficMode.GetMemberValue());
+            if (Alternatives > 1) sb.AppendFormat("&alternatives={0}", Alternatives);
+            return HereMapSettings.Instance.RouteUri.BuildUrl(sb);
         }
 
         public string GetData()
