@@ -160,7 +160,7 @@ namespace RaldaNo.HereMap.DataProvider
       // Null or blank names are ignored; the concurrent dictionary needs no m_InstanceLocker lock here.
       if (string.IsNullOrWhiteSpace(name)) return;
 
-      if (m_Instances.ContainsKey(name)) m_Instances.TryRemove(name, out _);
+      m_Instances.TryRemove(name, out _);
     }
 
     #endregion
@@ -235,7 +235,7 @@ namespace RaldaNo.HereMap.DataProvider
       // The synchronous form turns every unsuccessful result into an exception, rethrowing the
       // captured one where present; callers get either a usable response or a throw.
       if (ret.StatusCode != MapStatusCode.OK || !ret.HasResponse)
-        throw ret.InnerException != null ? ret.InnerException : new Exception("Resolving unsuccessful. Please check settings");
+        throw ret.InnerException ?? new Exception("Resolving unsuccessful. Please check settings");
       return ret;
     }
 

@@ -130,7 +130,7 @@ namespace RaldaNo.HereMap.DataProvider
 
       if (string.IsNullOrWhiteSpace(name)) return;
 
-      if (m_Instances.ContainsKey(name)) m_Instances.TryRemove(name, out _);
+      m_Instances.TryRemove(name, out _);
     }
 
     #endregion

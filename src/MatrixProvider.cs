@@ -146,7 +146,6 @@ namespace RaldaNo.HereMap.DataProvider
                 {
                     Request = request
                 };
-                result.Request = request;
 
                 // A body that parses but has no matrix is reported as BadMatrixCalculationResponse
                 // with an empty entry list.
@@ -227,9 +226,8 @@ namespace RaldaNo.HereMap.DataProvider
 
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
-                    var requestLocal = request;
                     return ConvertToHereMatrixCalculationResponse(
-                        requestLocal,
+                        request,
                         await response.Content.ReadAsStringAsync().ConfigureAwait(false));
                 }
 
@@ -298,7 +296,7 @@ namespace RaldaNo.HereMap.DataProvider
         {
             // Makes no network call; the result has no request, and its status is left at the
             // default.
-            Task.Run(new Func<MatrixCalculation.HereMatrixCalculationResponse>(() =>
+            Task.Run(() =>
             {
                 MatrixCalculation.HereMatrixCalculationResponse ret =
                 new MatrixCalculation.HereMatrixCalculationResponse()
@@ -336,7 +334,7 @@ namespace RaldaNo.HereMap.DataProvider
                     }
                 }
                 return ret;
-            })).SafeFireAndForget(processResult, SynchronizationContext.Current);
+            }).SafeFireAndForget(processResult, SynchronizationContext.Current);
         }
 
 

@@ -119,7 +119,7 @@ namespace RaldaNo.HereMap.DataProvider
         {
             // Removing an instance does not unregister its client from ApiClientManager, so a new
             // instance with the same name reuses that client.
-            if (!string.IsNullOrWhiteSpace(name) && m_Instances.ContainsKey(name))
+            if (!string.IsNullOrWhiteSpace(name))
             {
                 // The concurrent dictionary allows this removal without the instance lock.
                 m_Instances.TryRemove(name, out _);
@@ -143,8 +143,7 @@ namespace RaldaNo.HereMap.DataProvider
 
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
-                    var requestLocal = request;
-                    return requestLocal.ConvertToReverseGeocodeResponse(
+                    return request.ConvertToReverseGeocodeResponse(
                         request,
                         await response.Content.ReadAsStringAsync().ConfigureAwait(false));
                 }
@@ -189,7 +188,7 @@ namespace RaldaNo.HereMap.DataProvider
             // Null can come from a web exception inside ResolveAsync.
             if (ret == null)
             {
-                throw new Exception($"Resolving unsuccessful. Resut is null. Please contact developers");
+                throw new Exception("Resolving unsuccessful. Resut is null. Please contact developers");
             }
             // Any status other than OK, or a missing payload, is thrown; the original exception is
             // rethrown when one was captured.
@@ -198,7 +197,7 @@ namespace RaldaNo.HereMap.DataProvider
                 if (ret.InnerException != null)
                     throw ret.InnerException;
 
-                throw new Exception($"Resolving unsuccessful. Please check settings");
+                throw new Exception("Resolving unsuccessful. Please check settings");
             }
             return ret;
         }

@@ -120,7 +120,6 @@ namespace RaldaNo.HereMap.DataProvider
                 if (objResponse == null) 
                     return new HereRouteResponse { Request = request, StatusCode = MapStatusCode.Unknown }; 
                 var result = new HereRouteResponse { Request = request, Response = objResponse };
-                result.Request = request;
                 result.StatusCode = result.Response?.Routes == null || result.Response.Routes.Count == 0 ? MapStatusCode.NotFound : MapStatusCode.OK;
                 return result;
             }
@@ -173,9 +172,9 @@ namespace RaldaNo.HereMap.DataProvider
         public MapRouteInfo ExtractRouteSummary(HereRouteResponse response, int shapeIndex = 0)
         {
             if (response?.Response == null) return null;
-            var route = response?.Response.Routes != null && response.Response?.Routes.Count > shapeIndex ? response.Response?.Routes[shapeIndex] : null; 
+            var route = response.Response.Routes != null && response.Response.Routes.Count > shapeIndex ? response.Response.Routes[shapeIndex] : null; 
             var summary = route?.Summary;
-            return summary != null ? new MapRouteInfo(summary.Distance, Math.Round(summary.TravelTime / 60, 1)) {TrafficTime = Math.Round(summary.TrafficTime / 60, 1), Text = route.Summary.Text, IsRealDistancesUsed = true} : null;
+            return summary != null ? new MapRouteInfo(summary.Distance, Math.Round(summary.TravelTime / 60, 1)) {TrafficTime = Math.Round(summary.TrafficTime / 60, 1), Text = summary.Text, IsRealDistancesUsed = true} : null;
         }
 
         /// <summary>

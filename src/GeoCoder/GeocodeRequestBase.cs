@@ -239,7 +239,7 @@ namespace RaldaNo.HereMap.DataProvider.GeoCoder
                     };
                 }
 
-                var gResponse = new HereGeocodeResponse
+                return new HereGeocodeResponse
                 {
                     Request = request,
                     Response = response,
@@ -247,7 +247,6 @@ namespace RaldaNo.HereMap.DataProvider.GeoCoder
                         ? MapStatusCode.NoDataFound
                         : MapStatusCode.OK
                 };
-                return gResponse;
             }
             catch (Exception ex)
             {

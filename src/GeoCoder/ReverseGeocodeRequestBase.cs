@@ -99,10 +99,9 @@ namespace RaldaNo.HereMap.DataProvider.GeoCoder
                     Request = request,
                     Response = response
                 };
-                gResponse.Request = request;
                 // The status stays NoDataFound for an empty items list.
                 gResponse.StatusCode =
-                    gResponse.Response?.items == null || gResponse.Response.items.Count == 0
+                    gResponse.Response.items == null || gResponse.Response.items.Count == 0
                         ? MapStatusCode.NoDataFound
                         : MapStatusCode.OK;
                 return gResponse;

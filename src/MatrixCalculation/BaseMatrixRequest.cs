@@ -47,14 +47,14 @@ namespace RaldaNo.HereMap.DataProvider.MatrixCalculation
         {
             get => m_LimitedWeight;
             // Clamped to 0 to 1000, for example -5 becomes 0 and 1500 becomes 1000.
-            set => m_LimitedWeight = value == null ? (int?)null : Math.Min(Math.Max(value.Value, 0), 1000);
+            set => m_LimitedWeight = value == null ? null : Math.Min(Math.Max(value.Value, 0), 1000);
         }
 
         private int? m_WeightPerAxle;
         public int? WeightPerAxle
         {
             get => m_WeightPerAxle;
-            set => m_WeightPerAxle = value == null ? (int?)null : Math.Min(Math.Max(value.Value, 0), 1000);
+            set => m_WeightPerAxle = value == null ? null : Math.Min(Math.Max(value.Value, 0), 1000);
         }
 
         private int? m_Height;
@@ -62,14 +62,14 @@ namespace RaldaNo.HereMap.DataProvider.MatrixCalculation
         {
             get => m_Height;
             // Clamped to 0 to 50.
-            set => m_Height = value == null ? (int?)null : Math.Min(Math.Max(value.Value, 0), 50);
+            set => m_Height = value == null ? null : Math.Min(Math.Max(value.Value, 0), 50);
         }
 
         private int? m_Width;
         public int? Width
         {
             get => m_Width;
-            set => m_Width = value == null ? (int?)null : Math.Min(Math.Max(value.Value, 0), 50);
+            set => m_Width = value == null ? null : Math.Min(Math.Max(value.Value, 0), 50);
         }
 
         private int? m_Length;
@@ -77,7 +77,7 @@ namespace RaldaNo.HereMap.DataProvider.MatrixCalculation
         {
             get => m_Length;
             // Clamped to 0 to 300.
-            set => m_Length = value == null ? (int?)null : Math.Min(Math.Max(value.Value, 0), 300);
+            set => m_Length = value == null ? null : Math.Min(Math.Max(value.Value, 0), 300);
         }
 
         public TunnelCategoryType? TunnelCategory { get; set; }

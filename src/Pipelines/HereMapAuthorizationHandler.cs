@@ -189,10 +189,8 @@ namespace RaldaNo.HereMap.DataProvider.Pipelines
                 {
                     try
                     {
-                        var code = (int)result.StatusCode;
-                        var errorStatusCode = result.StatusCode;
                         var error = await result.Content.ReadAsAsync<string>(cancellationToken).ConfigureAwait(false);
-                        m_Log.DebugFormat("{0}. {1}. {2}", code, errorStatusCode, error);
+                        m_Log.DebugFormat("{0}. {1}. {2}", (int)result.StatusCode, result.StatusCode, error);
                     }
                     catch
                     {

@@ -31,8 +31,7 @@ namespace RaldaNo.HereMap.DataProvider.RouteCalculation
 
         protected virtual string         GetWayPoints()
         {
-            var list = new object();
-            return JsonConvert.SerializeObject(list);
+            return JsonConvert.SerializeObject(new object());
         }        
 
         /// <summary>

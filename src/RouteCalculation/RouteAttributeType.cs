@@ -100,11 +100,11 @@ namespace RaldaNo.HereMap.DataProvider.RouteCalculation
         /// needs a short form.
         /// </summary>
         [EnumMember(Value = "summary")]
-        [ShortNameAttribute("sm")]
+        [ShortName("sm")]
         Summary,
 
         [EnumMember(Value = "legs")]
-        [ShortNameAttribute("lg")]
+        [ShortName("lg")]
         Legs
     }
 }
