@@ -116,10 +116,6 @@ namespace RaldaNo.HereMap.DataProvider
     private static readonly object m_InstanceLocker = new object();
     private static readonly ConcurrentDictionary<string, GeocodeProvider> m_Instances = new ConcurrentDictionary<string, GeocodeProvider>();
 
-    #endregion
-
-    #region Non static Instance handling
-
     /// <summary>
     ///   Default instance of GeocodeProvider usign 50 Max concurrent requests
     /// </summary>

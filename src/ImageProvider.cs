@@ -84,10 +84,6 @@ namespace RaldaNo.HereMap.DataProvider
     private static readonly object m_InstanceLocker = new object();
     private static readonly ConcurrentDictionary<string, ImageProvider> m_Instances = new ConcurrentDictionary<string, ImageProvider>();
 
-    #endregion
-
-    #region Non static Instance handling
-
     /// <summary>
     ///   Default instance of  ImageProvider using 50 Max concurrent requests
     /// </summary>

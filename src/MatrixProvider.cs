@@ -97,7 +97,7 @@ namespace RaldaNo.HereMap.DataProvider
 
         public static MatrixProvider Instance => GetInstance(UseDefault);
 
-        public static MatrixProvider GetInstance(string name = "DEF", int? maxConcurrentRequests = null)
+        public static MatrixProvider GetInstance(string name = UseDefault, int? maxConcurrentRequests = null)
         {
             // This first lookup runs without the lock; only creation is locked, and the second
             // check stops two callers from making the same name twice.

@@ -101,7 +101,7 @@ namespace RaldaNo.HereMap.DataProvider
         public static ReverseGeocodeProvider Instance => GetInstance(UseDefault, 50);
 
         public static ReverseGeocodeProvider GetInstance(
-            string name = "DEF", 
+            string name = UseDefault,
             int maxConcurrentRequests = 50)
         {
             // This first lookup runs without the lock; only creation is locked, and the second

@@ -50,7 +50,7 @@ namespace RaldaNo.HereMap.DataProvider
         /// <summary>
         /// Default cap of concurrent requests, replaced only when the constructor receives a value.
         /// </summary>
-        readonly int              MaxConcurrentRequests = 5;
+        readonly int MaxConcurrentRequests = 5;
         public RouteProvider(string name, int? maxConcurrentRequests = null)
         {
             this.Name = "HereMapRouteProvider." + name;
@@ -94,7 +94,7 @@ namespace RaldaNo.HereMap.DataProvider
         /// <param name="name">Used to distinguish instances with the same setup, default value is: { "DEF" }</param>
         /// <param name="maxConcurrentRequests">Maximum concorrent requests for this instance, default value is: { 5 }</param>
         /// <returns></returns>
-        public static RouteProvider GetInstance(string name = "DEF", int? maxConcurrentRequests = null)
+        public static RouteProvider GetInstance(string name = UseDefault, int? maxConcurrentRequests = null)
         {
             // The unlocked lookup avoids taking the lock on the common path; the second check
             // inside the lock keeps two threads from creating the same name twice.

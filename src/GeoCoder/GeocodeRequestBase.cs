@@ -22,7 +22,7 @@ namespace RaldaNo.HereMap.DataProvider.GeoCoder
     /// </summary>
     public abstract class GeocodeRequestBase : IGeocodeRequest
     {
-        #region Enums+
+        #region Enums
 
         /// <summary>
         /// Each attribute value feeds a lookup key built in the static constructor, so names and

@@ -21,7 +21,7 @@ namespace RaldaNo.HereMap.DataProvider.GeoCoder
     public abstract class ReverseGeocodeRequestBase : IReverseGeocodeRequest
     {
         /// <summary>
-        /// Not read in the shown code.
+        /// Not read by any request.
         /// </summary>
         protected const int DefaultRadius = 500;
 

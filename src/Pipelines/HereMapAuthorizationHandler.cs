@@ -112,7 +112,7 @@ namespace RaldaNo.HereMap.DataProvider.Pipelines
                             return new HttpResponseMessage(HttpStatusCode.InternalServerError)
                             {
                                 Content = new ObjectContent<ExceptionData>(
-                                          new ExceptionData { Status = 500, Message = e.Message },
+                                          new ExceptionData { Status = (int)HttpStatusCode.InternalServerError, Message = e.Message },
                                           BaseProvider.HereMapExceptionFormatters.FirstOrDefault() ?? new JsonMediaTypeFormatter()),
                                 ReasonPhrase = "Could not authenticate HereMap requests!"
                             };
@@ -210,7 +210,7 @@ namespace RaldaNo.HereMap.DataProvider.Pipelines
             return new HttpResponseMessage(HttpStatusCode.Unauthorized)
             {
                 Content = new ObjectContent<ExceptionData>(
-                                          new ExceptionData { Status = 401, Message = "Could not get valid token. Please check if all the services up and running" },
+                                          new ExceptionData { Status = (int)HttpStatusCode.Unauthorized, Message = "Could not get valid token. Please check if all the services up and running" },
                                           BaseProvider.HereMapExceptionFormatters.FirstOrDefault() ?? new JsonMediaTypeFormatter()),
                 ReasonPhrase = "Could not authenticate HereMap requests!"
             };
