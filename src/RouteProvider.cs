@@ -120,7 +120,7 @@ namespace RaldaNo.HereMap.DataProvider
                 if (objResponse == null) 
                     return new HereRouteResponse { Request = request, StatusCode = MapStatusCode.Unknown }; 
                 var result = new HereRouteResponse { Request = request, Response = objResponse };
-                result.StatusCode = result.Response?.Routes == null || result.Response.Routes.Count == 0 ? MapStatusCode.NotFound : MapStatusCode.OK;
+                result.StatusCode = result.Response.Routes == null || result.Response.Routes.Count == 0 ? MapStatusCode.NotFound : MapStatusCode.OK;
                 return result;
             }
             catch (Exception ex)
